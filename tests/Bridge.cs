@@ -75,11 +75,13 @@ internal sealed class Bridge : IDisposable
             }
     }
 
+    /// <summary>Closes the input, as the host does when it ends the bridge.</summary>
     public void Dispose()
     {
-        process.Kill();
-        process.WaitForExit();
+        process.StandardInput.Close();
+        if (!process.WaitForExit(10000)) process.Kill();
         Directory.Delete(Folder, true);
+        Assert.Equal(0, process.ExitCode);
     }
 }
 
