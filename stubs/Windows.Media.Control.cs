@@ -52,7 +52,6 @@ internal sealed class GlobalSystemMediaTransportControlsSessionManager
 internal sealed class GlobalSystemMediaTransportControlsSession(MediaItem item)
 {
     private readonly List<TrackItem> tracks = item.Tracks ?? [];
-    private readonly string folder = Path.GetDirectoryName(Path.GetFullPath(Environment.GetEnvironmentVariable("MEDIABRIDGE_WINDOWS")!))!;
     private Status status = Enum.Parse<Status>(item.Status, ignoreCase: true);
     private int track = item.Track;
     private TimeSpan position = TimeSpan.FromMilliseconds(item.PositionMs);
@@ -74,7 +73,7 @@ internal sealed class GlobalSystemMediaTransportControlsSession(MediaItem item)
 
     public Task<GlobalSystemMediaTransportControlsSessionMediaProperties> TryGetMediaPropertiesAsync() => Task.FromResult(
         new GlobalSystemMediaTransportControlsSessionMediaProperties(Current?.Title, Current?.Artist, Current?.Album, Current?.AlbumArtist,
-            string.IsNullOrEmpty(Current?.Art) ? null : new RandomAccessStreamReference(Path.Combine(folder, Current.Art))));
+            string.IsNullOrEmpty(Current?.Art) ? null : new RandomAccessStreamReference(WindowsState.Beside(Current.Art))));
 
     public GlobalSystemMediaTransportControlsSessionPlaybackInfo GetPlaybackInfo() =>
         new(status, new(CanPlay, CanPause, CanNext, CanPrevious, CanSeek));

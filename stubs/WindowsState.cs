@@ -6,13 +6,18 @@ namespace Calvanix.MediaBridge;
 
 internal sealed record WindowsState(List<MediaItem>? Media, List<AudioItem>? Audio)
 {
+    private static string? Location => Environment.GetEnvironmentVariable("MEDIABRIDGE_WINDOWS");
+
+    /// <summary>A path given relative to the state file.</summary>
+    public static string Beside(string relative) => Path.Combine(Path.GetDirectoryName(Path.GetFullPath(Location!))!, relative);
+
     /// <summary>
     /// The file again when its write time differs from stamp, else null. Only the first read may
     /// throw; a file caught half written later is read at the next call.
     /// </summary>
     public static WindowsState? Changed(ref DateTime stamp)
     {
-        var path = Environment.GetEnvironmentVariable("MEDIABRIDGE_WINDOWS");
+        var path = Location;
         if (string.IsNullOrEmpty(path)) return null;
         var written = File.GetLastWriteTimeUtc(path);
         if (written == stamp) return null;
