@@ -1,6 +1,4 @@
 using System.Diagnostics;
-using System.Runtime.InteropServices;
-using System.Runtime.CompilerServices;
 using System.Text.Json.Nodes;
 
 namespace Calvanix.MediaBridge;
