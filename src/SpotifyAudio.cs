@@ -247,22 +247,22 @@ internal sealed class SpotifyAudio(Output output)
         // Entries expire after 30 s because a process id can be reused by another program.
         if (processes.TryGetValue(processId, out var cached) && now - cached.At < 30000) return cached.Spotify;
 
-        var name = false;
+        var spotify = false;
         try
         {
             using var process = Process.GetProcessById((int)processId);
-            name = process.ProcessName.Equals("Spotify", StringComparison.OrdinalIgnoreCase);
+            spotify = process.ProcessName.Equals("Spotify", StringComparison.OrdinalIgnoreCase);
         }
         catch { /* terminé ou protégé */ }
 
-        processes[processId] = (name, now);
+        processes[processId] = (spotify, now);
         // Pruning starts only above 256 entries and drops only expired ones, so the map can stay
         // above 256.
         if (processes.Count > 256)
             foreach (var stale in processes.Where(item => now - item.Value.At > 30000).Select(item => item.Key).ToList())
                 processes.Remove(stale);
 
-        return name;
+        return spotify;
     }
 
     private void Apply(Entry entry, double level)
