@@ -10,7 +10,7 @@ namespace Calvanix.MediaBridge;
 internal sealed class SpotifyMedia
 {
     private const int MaxArtBytes = 1_500_000;
-    private const int ArtTries = 6;
+    private const int MaxArtTries = 6;
     private readonly Output output;
     private GlobalSystemMediaTransportControlsSessionManager? manager;
     private GlobalSystemMediaTransportControlsSession? session;
@@ -190,10 +190,10 @@ internal sealed class SpotifyMedia
         }
         // On retente la pochette tant qu'elle manque : elle peut arriver en
         // deuxième lecture. Bornée pour ne pas marteler Windows le pire cas.
-        if (art == "" && artTries < ArtTries && properties?.Thumbnail != null && title != "")
+        if (art == "" && artTries < MaxArtTries && properties?.Thumbnail != null && title != "")
         {
             // Counted before the read, so empty, oversized or failed reads all use up one of the
-            // ArtTries attempts.
+            // MaxArtTries attempts.
             artTries++;
             art = await ReadArtAsync(properties.Thumbnail);
         }
