@@ -71,7 +71,7 @@ internal sealed class SpotifyMedia
             "toggle" => await current.TryTogglePlayPauseAsync(),
             "next" => await current.TrySkipNextAsync(),
             "previous" => await current.TrySkipPreviousAsync(),
-            "seek" => await current.TryChangePlaybackPositionAsync((long)(Math.Max(0, positionMs) * 10_000)),
+            "seek" => await current.TryChangePlaybackPositionAsync((long)(Math.Max(0, positionMs) * TimeSpan.TicksPerMillisecond)),
             _ => throw new InvalidOperationException("Action inconnue : " + action),
         };
         Schedule();     // confirme l'effet sans attendre l'intervalle
